@@ -90,7 +90,7 @@ public sealed class GameLaunchAccess
                     if (header.Length != 8 || header[2] != accountId || !long.TryParse(header[6], out var headerExpiresAt)) continue;
                     // The file name without ".ticket" must match the nonce inside the ticket, so a
                     // renamed file is rejected.
-                    if (!GameTicket.TryRead(token, "t/V+2XYXfVXtTECaHG67oOBZ5R9scjQ9UR+NJ70aKvLE7GZ2qt9hD0SuiIaMZ+51VOAKvVagXfzPA+jS44/z4RSxyl9DXSWsa/mwkeVdO5E4DSzQTZLvVDcxXWmMYnGxtUAd/NJKSJpmeY9PU43LRaq/JXXYkjBw/HfKrvSAwpAygPRUq/6ia9E8N4ONwQq2faCSDKeORd6PqHiV/F07B9hlSzXuwe30wObh552U94UdgP3RiiUakE3BTYg2ZkCVdz50ykoCuZ8QOciUdt6aO6HW7dhGuU31B/sxKgrk5XUctwJ0vXANBLWICBmPXGqAwXSK5zlpn73zp4/IFLptq7Y1AVH8mLok5qkLsYcgatrUh6KX6/CCSR8pYxmUuKmS9sLA5Oze8xbXChdt+0APWv+fbQkqvXmgwdVQ4jOGW0gz5R2Nj8DqA+kz833yPUBDOmC698LMYLcltmo31x0XO42MU+0MNGzZM7gg7+BcZ+Hm5p68mqQ+KH3DilYKgaL/", "AQAB", Path.GetFileNameWithoutExtension(actual), GameTicket.MachineBinding(), header[7], Math.Min(GameTicket.UnixNow, headerExpiresAt - 1), out var ticket)) continue;
+                    if (!GameTicket.TryRead(token, AccessService.TicketModulus, "AQAB", Path.GetFileNameWithoutExtension(actual), GameTicket.MachineBinding(), header[7], Math.Min(GameTicket.UnixNow, headerExpiresAt - 1), out var ticket)) continue;
                     var instance = ticket.Mode == "play" ? gamePath : Path.Combine(_root, "instances", ticket.Mode == "local-client" ? "client" : "host");
                     api = new(_configuration, _access, null);
                     agent = new OperationsAgent(api, actual, instance, true, null, true);

@@ -148,7 +148,8 @@ public sealed class ObserverRelay(string id, string url, string ticket) : IDispo
     }
 
     public bool Connected { get; private set; }
-    public string Error { get; private set; }
+    public string Error { get; private set; } = "";
+    internal void Start() => _ = Run(new Uri(url));
 
     public bool Send(byte[] data, bool isReliable)
     {

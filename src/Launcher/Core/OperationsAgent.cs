@@ -34,7 +34,7 @@ public sealed partial class OperationsAgent : IDisposable
     /// <summary>Identifies one protected game use.</summary>
     public readonly string InstanceId;
     public void AttachObserver(ObserverRelay relay)
-    { observerRelay?.Dispose(); observerRelay = relay; observerNotified = ""; }
+    { observerRelay?.Dispose(); observerRelay = relay; observerNotified = ""; relay.Start(); }
 
     /// <summary>Whether the bound ticket disclosure has been consumed by the game.</summary>
     public bool GameSeen => expectedPid != 0;

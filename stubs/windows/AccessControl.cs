@@ -1,0 +1,45 @@
+// Stand-in for the Windows file access-control types (System.Security.AccessControl and
+// FileInfo.SetAccessControl), compiled only when the build is not on Windows, where .NET throws
+// PlatformNotSupportedException for them. A file whose rules are protected and grant only the
+// current user gets owner-only permissions (0600).
+using System.Security.Principal;
+
+namespace System.Security.AccessControl
+{
+    public enum AccessControlType { Allow, Deny }
+
+    [Flags]
+    public enum FileSystemRights { FullControl = 0x1F01FF }
+
+    public sealed class FileSystemAccessRule(string identity, FileSystemRights rights, AccessControlType type)
+    {
+        public string Identity { get; } = identity;
+        public FileSystemRights Rights { get; } = rights;
+        public AccessControlType Type { get; } = type;
+    }
+
+    public sealed class FileSecurity
+    {
+        internal readonly List<FileSystemAccessRule> Rules = [];
+        internal bool Protected;
+
+        public void SetAccessRuleProtection(bool isProtected, bool preserveInheritance) => Protected = isProtected;
+        public void AddAccessRule(FileSystemAccessRule rule) => Rules.Add(rule);
+    }
+}
+
+namespace System.IO
+{
+    using System.Security.AccessControl;
+
+    public static class FileSystemAclExtensions
+    {
+        public static void SetAccessControl(this FileInfo file, FileSecurity security)
+        {
+            var user = WindowsIdentity.GetCurrent().User;
+            if (security.Protected && security.Rules.Count > 0 && security.Rules.TrueForAll(rule =>
+                    rule.Identity == user && rule.Type == AccessControlType.Allow && rule.Rights == FileSystemRights.FullControl))
+                File.SetUnixFileMode(file.FullName, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        }
+    }
+}
