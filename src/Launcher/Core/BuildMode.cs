@@ -4,10 +4,12 @@ namespace Talrerel.Launcher.Core;
 
 public static class BuildMode
 {
+    /// <summary>True only in a build that defines DEMO.</summary>
+    public static readonly bool Demo =
 #if DEMO
-    public const bool Demo = true;
+        true;
 #else
-    public const bool Demo = false;
+        false;
 #endif
 
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);

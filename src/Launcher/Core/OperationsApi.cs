@@ -15,6 +15,7 @@ public sealed class OperationsApi : IDisposable
     private LauncherConfig launcherConfig;
     private AccessService accessService;
     private readonly HttpClient http;
+    private readonly HttpMessageHandler handler;
     private string scopedToken;
     private string scopedAccountToken;
     private long scopedExpires;
@@ -26,11 +27,12 @@ public sealed class OperationsApi : IDisposable
     {
         launcherConfig = config;
         accessService = access;
+        this.handler = handler;
         // The default handler does not follow redirects, so a 3xx response is never retried with
         // the bearer token and is reported as a rejected request. A supplied handler keeps its own
         // redirect setting.
         var effective_handler = handler ?? new HttpClientHandler { AllowAutoRedirect = false };
-        http = new HttpClient(effective_handler)
+        http = new HttpClient(effective_handler, handler == null)
         {
             Timeout = TimeSpan.FromSeconds(5),
         };
@@ -104,7 +106,7 @@ public sealed class OperationsApi : IDisposable
                 // matches the canonical one, so the nested call uses the account token and does
                 // not recurse.
                 var endpoint_only = launcherConfig with { OperationsBaseUrl = "" };
-                using var fallback = new OperationsApi(endpoint_only, accessService);
+                using var fallback = new OperationsApi(endpoint_only, accessService, handler);
                 var grant = await fallback.Call("endpoint-token",
                     new { endpoint = effective }, ct);
                 // The grant is used only if its audience names exactly the scheme, host and port
