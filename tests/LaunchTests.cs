@@ -43,6 +43,7 @@ public class LaunchTests
         Assert.True(File.Exists(Path.Combine(game, "BepInEx", "patchers", "TALREREL.SteamBridge.dll")));
         Assert.Contains("Method = .cctor", File.ReadAllText(Path.Combine(game, "BepInEx", "config", "BepInEx.cfg")));
         process.Kill();
+        process.WaitForExit();
     }
 
     [Fact]
@@ -163,10 +164,13 @@ public class LaunchTests
             var buffer = new byte[300_000];
             while ((await socket.ReceiveAsync(buffer, default)).MessageType != WebSocketMessageType.Close) { }
         });
-        using var relay = new ObserverRelay("r1", $"ws://127.0.0.1:{port}/", "ticket");
+        var folder = Support.Folder();
+        using var api = new OperationsApi(Support.Config, Support.SignedIn(folder), new Handler(_ => Handler.Json("{}")));
+        using var agent = new OperationsAgent(api, Path.Combine(folder, "t.ticket"), folder, false);
+        var relay = new ObserverRelay("r1", $"ws://127.0.0.1:{port}/", "ticket");
 
         Assert.False(relay.Send([1], true));
-        relay.Start();
+        agent.AttachObserver(relay);
         OpsFrame frame = null;
         for (var i = 0; i < 100 && !relay.TryRead(out frame); i++) await Task.Delay(100);
         Assert.Equal(OpsKind.ObserveOpen, frame!.Kind);
