@@ -28,7 +28,7 @@ public sealed record GameTicket(string Nonce, string AccountId, string Binding, 
     public static GameTicketFailure Check(string token, string modulus, string exponent, string nonce, string binding, string mode, long now, out GameTicket ticket)
     {
         ticket = null;
-        var parts = (token ?? "").Trim().Split('.');
+        var parts = (token ?? "").Split('.');
         byte[] header, signature;
         try
         {
