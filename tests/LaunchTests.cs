@@ -11,10 +11,10 @@ namespace Talrerel.Tests;
 public class LaunchTests
 {
     /// <summary>A game folder under steamapps/common with its app manifest beside common.</summary>
-    static string Library(string common = "common", string appId = SteamLaunch.AppId, string installDir = "My Winter Car")
+    static string Library(string common = "common", string appId = SteamLaunch.AppId, string installDir = "Game")
     {
         var steamApps = Path.Combine(Support.Folder(), "steamapps");
-        var game = Path.Combine(steamApps, common, "My Winter Car");
+        var game = Path.Combine(steamApps, common, "Game");
         Directory.CreateDirectory(Path.Combine(game, "mywintercar_Data"));
         File.WriteAllText(Path.Combine(steamApps, "appmanifest_4164420.acf"), $"\"AppState\"\n{{\n\t\"appid\"\t\t\"{appId}\"\n\t\"installdir\"\t\t\"{installDir}\"\n}}\n");
         return game;
@@ -51,7 +51,7 @@ public class LaunchTests
     {
         var source = Support.Folder();
         Directory.CreateDirectory(Path.Combine(source, "mywintercar_Data"));
-        File.WriteAllText(Path.Combine(source, "mywintercar_Data", "mainData"), "{\"PlayerSettings\":{\"productName\":\"My Winter Car\"}}");
+        File.WriteAllText(Path.Combine(source, "mywintercar_Data", "mainData"), "{\"PlayerSettings\":{\"productName\":\"Game\"}}");
         File.WriteAllText(Path.Combine(source, "mywintercar.exe"), "#!/bin/sh\nexit 0\n");
         File.SetUnixFileMode(Path.Combine(source, "mywintercar.exe"), (UnixFileMode)0b111_101_101);
         Directory.CreateDirectory(Path.Combine(source, "BepInEx", "plugins"));
@@ -64,7 +64,7 @@ public class LaunchTests
         await ObserverLaunch.Run(api, source, Guid.NewGuid().ToString(), "0", false, default);
 
         var instance = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TALREREL Owner Observer", "instance");
-        Assert.Contains("\"My Winter Car observer\"", File.ReadAllText(Path.Combine(instance, "mywintercar_Data", "mainData")));
+        Assert.Contains("\"Game observer\"", File.ReadAllText(Path.Combine(instance, "mywintercar_Data", "mainData")));
         Assert.Equal("mod", File.ReadAllText(Path.Combine(instance, "BepInEx", "plugins", "Mod.dll")));
         Assert.Contains(handler.Seen, seen => seen.Contains("/v1/operations/observation") && seen.Contains("\"stop\":\"stop\""));
         Assert.Empty(Directory.GetFiles(Path.Combine(instance, "BepInEx", "config", "TALREREL-Observe")));

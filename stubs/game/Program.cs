@@ -1,4 +1,4 @@
-// Stand-in for My Winter Car with its mod: finds the agent's descriptor, authenticates over the
+// Stand-in for the game with its mod: finds the agent's descriptor, authenticates over the
 // loopback bridge, sends a sample every few seconds, answers each command with a Result, asks for a
 // credential once and prints every frame it gets. As an observer it also sends one packet and one
 // control. It exits after MYWINTERCAR_SECONDS seconds (30 by default).

@@ -7,7 +7,7 @@ public static class GameService
     public static void ValidateGame(string folder)
     {
         if (!File.Exists(Path.Combine(folder, "mywintercar.exe")) || !Directory.Exists(Path.Combine(folder, "mywintercar_Data")))
-            throw new InvalidOperationException("Select the My Winter Car game folder");
+            throw new InvalidOperationException("Select the game folder");
     }
 
     /// <summary>
