@@ -3,7 +3,7 @@ public sealed class LocalOperations:IDisposable
 {
  public static string DirectoryPath=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TALREREL Operations","local");
  readonly string instance,descriptor,pipe; readonly CancellationTokenSource stop=new();readonly Task worker; readonly object gate=new();
- readonly Queue<OpsCommand> pending=new();readonly Dictionary<string,object>outcomes=new();readonly Dictionary<string,long>expiries=new();readonly List<JsonElement> capture=new();
+ readonly Queue<OpsCommand> pending=new();readonly OrderedDictionary<string,object>outcomes=new();readonly Dictionary<string,long>expiries=new();readonly List<JsonElement> capture=new();
  OpsSample? latest;string reportingState="connecting",reportingError="";DateTime captureUntil,captureExpires;long lastReport;int captureBytes;
  /// <summary>
  /// The descriptor drops inherited rules and grants access only to the current user. The worker
@@ -48,7 +48,7 @@ public sealed class LocalOperations:IDisposable
    if(pending.Count>=16) throw new InvalidOperationException("Local moderation queue full");
    // Id, instance and a 30 s expiry are set here and replace any values sent in the request.
    command.Id=Guid.NewGuid().ToString("D");command.InstanceId=instance;command.Expires=DateTimeOffset.UtcNow.ToUnixTimeSeconds()+30;
-   // Keeps at most 128 outcomes by dropping the first enumerated id together with its expiry.
+   // Keeps at most 128 outcomes by dropping the earliest queued id together with its expiry.
    if(outcomes.Count>=128){var oldest=outcomes.Keys.First();outcomes.Remove(oldest);expiries.Remove(oldest);}
    var outcome=new{command.Id,state="queued",detail="Waiting for game acknowledgement"};
    outcomes[command.Id]=outcome;expiries[command.Id]=command.Expires;

@@ -144,6 +144,24 @@ public class OperationsTests
     }
 
     [Fact]
+    public async Task LocalOutcomesOutlastLaterCommands()
+    {
+        var instance = Guid.NewGuid().ToString("D");
+        using var local = new LocalOperations(instance);
+        var session = Guid.NewGuid().ToString("D");
+        local.Publish(new OpsSample { UnixTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Role = "host", SessionId = session });
+        var ids = new List<string>();
+        for (var i = 0; i < 130; i++)
+        {
+            ids.Add((await Call(instance, new { action = "end", sessionId = session, reason = "r" })).GetProperty("id").GetString());
+            while (local.TryCommand(out _)) { }
+        }
+
+        Assert.Equal("unavailable", (await Call(instance, new { action = "result", id = ids[0] })).GetProperty("state").GetString());
+        Assert.Equal("queued", (await Call(instance, new { action = "result", id = ids[128] })).GetProperty("state").GetString());
+    }
+
+    [Fact]
     public async Task FramesPastTheBoundAreRefused()
     {
         using var wire = new MemoryStream();
@@ -177,6 +195,13 @@ public class OperationsTests
         Assert.StartsWith("POST https://api.test/v1/operations/endpoint-token Bearer account {\"endpoint\":\"https://ops.test\"}", handler.Seen[1]);
         Assert.StartsWith("GET https://ops.test/v1/operations/capabilities Bearer scoped", handler.Seen[2]);
         Assert.StartsWith("POST https://ops.test/v1/operations/heartbeat Bearer scoped", handler.Seen[3]);
+
+        foreach (var body in new[] { "[]", "{\"error\":\"down\"}" })
+        {
+            using var api = new OperationsApi(Support.Config, access, new Handler(_ => Handler.Json(body, HttpStatusCode.BadRequest)));
+            var error = await Assert.ThrowsAsync<OperationsApiException>(() => api.Call("capabilities"));
+            Assert.Equal((HttpStatusCode.BadRequest, "Operations request rejected"), (error.StatusCode, error.Message));
+        }
     }
 
     [Fact]

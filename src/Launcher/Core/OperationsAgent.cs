@@ -40,7 +40,7 @@ public sealed partial class OperationsAgent : IDisposable
     public bool GameSeen => expectedPid != 0;
     /// <summary>Whether the exact process that disclosed the ticket is still present.</summary>
     public bool GameAlive
-    { get { try { return expectedPid != 0 && !System.Diagnostics.Process.GetProcessById(expectedPid).HasExited; } catch { return false; } } }
+    { get { try { if (expectedPid == 0) return false; using var process = System.Diagnostics.Process.GetProcessById(expectedPid); return !process.HasExited; } catch { return false; } } }
 
     /// <summary>Called immediately after starting the protected child.</summary>
     public static void Bind(string ticket, System.Diagnostics.Process process)
@@ -104,13 +104,14 @@ public sealed partial class OperationsAgent : IDisposable
         // sees a partial descriptor.
         string file = ticketPath + ".ops", temporary = file + ".tmp";
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        File.WriteAllText(temporary, $"TALREREL-OPS-1\n{port}\n{secret}\n{InstanceId}\n{(enabled ? 1 : 0)}", new System.Text.UTF8Encoding(false));
         System.Security.AccessControl.FileSecurity acl = new();
         // Inherited rules are dropped, leaving the current user as the only account with access,
-        // before the file becomes visible.
+        // from the moment the file is created.
         acl.SetAccessRuleProtection(true, false);
         acl.AddAccessRule(new(System.Security.Principal.WindowsIdentity.GetCurrent().User,
             System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+        using (FileStream stream = new FileInfo(temporary).Create(FileMode.Create, System.Security.AccessControl.FileSystemRights.FullControl, FileShare.None, 4096, FileOptions.None, acl))
+            stream.Write(new System.Text.UTF8Encoding(false).GetBytes($"TALREREL-OPS-1\n{port}\n{secret}\n{InstanceId}\n{(enabled ? 1 : 0)}"));
         new FileInfo(temporary).SetAccessControl(acl);
         // The original creation time is carried over on every rewrite, because the constructor
         // reads it back as the agent's creation time.
@@ -150,7 +151,8 @@ public sealed partial class OperationsAgent : IDisposable
         {
             OperationsWire.Write(stream, OpsKind.ObserveClose, OperationsWire.Payload(w => OperationsWire.Text(w, relay.Error)));
             relay.Dispose();
-            observerRelay = null;
+            // A relay attached meanwhile stays in place.
+            Interlocked.CompareExchange(ref observerRelay, null, relay);
             observerNotified = "";
         }
     }

@@ -161,10 +161,12 @@ public sealed class OperationsApi : IDisposable
             var message = "Operations request rejected";
             try
             {
-                // Uses the service's error.message string when present. A body that is not JSON
-                // keeps the generic text.
+                // Uses the service's error.message string when present. A body that is not JSON,
+                // or not shaped that way, keeps the generic text.
                 using var error = JsonDocument.Parse(bytes.ToArray());
-                if (error.RootElement.TryGetProperty("error", out var error_object)
+                if (error.RootElement.ValueKind == JsonValueKind.Object
+                    && error.RootElement.TryGetProperty("error", out var error_object)
+                    && error_object.ValueKind == JsonValueKind.Object
                     && error_object.TryGetProperty("message", out var message_field)
                     && message_field.ValueKind == JsonValueKind.String)
                 {
