@@ -1,7 +1,7 @@
 // Stand-in for the Windows file access-control types (System.Security.AccessControl,
 // FileInfo.SetAccessControl and FileInfo.Create), compiled only when the build is not on Windows,
-// where .NET throws PlatformNotSupportedException for them. A file whose rules are protected and grant only the
-// current user gets owner-only permissions (0600).
+// where .NET throws PlatformNotSupportedException for them. A file whose rules are protected and
+// grant only the current user gets owner-only permissions (0600).
 using System.Security.Principal;
 
 namespace System.Security.AccessControl
