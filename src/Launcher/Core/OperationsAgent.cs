@@ -88,7 +88,6 @@ public sealed partial class OperationsAgent : IDisposable
         // Port 0 lets the system choose. A stored port reopens the same endpoint after a relaunch.
         listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start(1);
-        _ = ((IPEndPoint)listener.LocalEndpoint).Port;
         // The descriptor is saved after Start, so it records the port actually bound.
         SaveDescriptor(enabled);
         lock (agents)
