@@ -31,8 +31,7 @@ public sealed class OperationsApi : IDisposable
         // The default handler does not follow redirects, so a 3xx response is never retried with
         // the bearer token and is reported as a rejected request. A supplied handler keeps its own
         // redirect setting.
-        var effective_handler = handler ?? new HttpClientHandler { AllowAutoRedirect = false };
-        http = new HttpClient(effective_handler, handler == null)
+        http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false }, handler == null)
         {
             Timeout = TimeSpan.FromSeconds(5),
         };
