@@ -123,9 +123,9 @@ public static class SteamLaunch
         GameBootstrap.Ensure(game);
         InstallBridge(game);
         ContentMaintenance.BeforeLaunch(game);
-        string actual = PackageInstaller.SafePath(game,
+        string logPath = PackageInstaller.SafePath(game,
             "BepInEx/LogOutput_Unity_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".log");
-        using var dispatch = Process.Start(Command(steamExe, nonce, actual))
+        using var dispatch = Process.Start(Command(steamExe, nonce, logPath))
             ?? throw new IOException("Hru se nepodařilo spustit.");
         log?.Invoke("Steam launch requested: AppID=" + AppId);
         string expected = Path.GetFullPath(Path.Combine(game, "mywintercar.exe"));
