@@ -207,7 +207,7 @@ public sealed class ObserverRelay(string id, string url, string ticket) : IDispo
         try
         {
             await socket.ConnectAsync(uri, stop.Token); Connected = true;
-            var send = Task.Run(SendLoop); var buffer = new byte[262144];
+            var send = Task.Run(SendLoop); var buffer = new byte[OperationsWire.MaximumPayload];
             while (!stop.IsCancellationRequested)
             {
                 using var bytes = new System.IO.MemoryStream();
@@ -216,7 +216,7 @@ public sealed class ObserverRelay(string id, string url, string ticket) : IDispo
                 {
                     result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), stop.Token);
                     if (result.MessageType == WebSocketMessageType.Close) throw new IOException("Observation relay closed");
-                    if (bytes.Length + result.Count > 262144) throw new IOException("Relay frame exceeds bound");
+                    if (bytes.Length + result.Count > OperationsWire.MaximumPayload) throw new IOException("Relay frame exceeds bound");
                     bytes.Write(buffer, 0, result.Count);
                 } while (!result.EndOfMessage);
                 byte[] message = bytes.ToArray();
