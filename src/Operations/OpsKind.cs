@@ -1,8 +1,3 @@
-using System.Buffers;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-
 namespace Talrerel.Operations;
 
 /// <summary>
